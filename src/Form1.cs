@@ -21,8 +21,9 @@ namespace ElnoNia
         private long lastBytes = 0;
         private double smoothBps = 0; // bytes/sec smoothed
 
-        private const string ZIP_URL = "https://elvitix.example/latest.zip";
-        private const string LATEST_TXT_URL = "https://elvitix.example/version/latest.txt";
+        private static string SERVER_URL => Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://elvitix.example";
+        private static string ZIP_URL => SERVER_URL + "/latest.zip";
+        private static string LATEST_TXT_URL => SERVER_URL + "/version/latest.txt";
 
         public Form1()
         {
