@@ -20,6 +20,8 @@ namespace ElnoNia
 
         private long lastBytes = 0;
         private double smoothBps = 0; // bytes/sec smoothed
+        private double lastSeconds = 0;
+        private Stopwatch sw;
 
         private static string SERVER_URL => Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://elvitix.example";
         private static string ZIP_URL => SERVER_URL + "/latest.zip";
@@ -225,9 +227,10 @@ namespace ElnoNia
             lblEta.Text = "ETA: calculating...";
             lastBytes = 0;
             smoothBps = 0;
+            lastSeconds = 0;
 
             var tcs = new TaskCompletionSource<bool>();
-            Stopwatch sw = Stopwatch.StartNew();
+            sw = Stopwatch.StartNew();
 
             using (var wc = new WebClient())
             {
@@ -267,9 +270,11 @@ namespace ElnoNia
             // smooth bytes/sec roughly using delta since last callback
             long deltaBytes = bytesReceived - lastBytes;
             lastBytes = bytesReceived;
+            double deltaSeconds = sw.Elapsed.TotalSeconds - lastSeconds;
+            lastSeconds += deltaSeconds;
 
             // We'll smooth using simple exponential moving average.
-            double instantBps = deltaBytes / Math.Max(0.001, 0.25);
+            double instantBps = deltaBytes / Math.Max(0.001, deltaSeconds);
 
             smoothBps = (smoothBps <= 0) ? instantBps : (smoothBps * 0.85 + instantBps * 0.15);
 
