@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
-using ElnoNia;
 using Xunit;
 
 namespace ElnoNia.Tests
@@ -110,14 +109,6 @@ namespace ElnoNia.Tests
             return captions;
         }
 
-        [Fact]
-        public void MissingOrBlankVersionIniShowsOneErrorAndCloses()
-        {
-            Environment.SetEnvironmentVariable("UPDATE_SERVER", "http://127.0.0.1:" + FreePort());
-            Assert.Equal(new[] { "Updater Error" }, RunUpdater(NewFolder(), DialogResult.OK));
-            Assert.Equal(new[] { "Updater Error" }, RunUpdater(WriteFiles("version.ini", "  \n1.0\n"), DialogResult.OK));
-        }
-
         private static string WriteFiles(params string[] pathsAndTexts)
         {
             string dir = NewFolder();
@@ -142,6 +133,14 @@ namespace ElnoNia.Tests
             {
                 server.Kill();
             }
+        }
+
+        [Fact]
+        public void MissingOrBlankVersionIniShowsOneErrorAndCloses()
+        {
+            Environment.SetEnvironmentVariable("UPDATE_SERVER", "http://127.0.0.1:" + FreePort());
+            Assert.Equal(new[] { "Updater Error" }, RunUpdater(NewFolder(), DialogResult.OK));
+            Assert.Equal(new[] { "Updater Error" }, RunUpdater(WriteFiles("version.ini", "  \n1.0\n"), DialogResult.OK));
         }
 
         [Fact]
