@@ -317,13 +317,14 @@ namespace ElnoNia
                     File.Copy(srcFile, destFile, true);
 
                     done++;
+                    int copied = done;
                     int pct = (int)Math.Round(done * 100.0 / total);
 
                     // update UI thread
                     this.BeginInvoke(new Action(() =>
                     {
                         SetProgress(pct);
-                        lblEta.Text = $"ETA: finalizing ({done}/{total})";
+                        lblEta.Text = $"ETA: finalizing ({copied}/{total})";
                     }));
                 }
             });
