@@ -306,8 +306,8 @@ namespace ElnoNia
                 // create dirs first
                 foreach (var dir in Directory.GetDirectories(sourceRoot, "*", SearchOption.AllDirectories))
                 {
-                    string rel = dir.Replace(sourceRoot, launcherRoot);
-                    Directory.CreateDirectory(rel);
+                    string destDir = dir.Replace(sourceRoot, launcherRoot);
+                    Directory.CreateDirectory(destDir);
                 }
 
                 foreach (var srcFile in files)
